@@ -31,11 +31,12 @@ app.MapPost("/servlet/AgentServlet", async (HttpRequest request) =>
     if (file != null)
         return Results.Bytes(File.Exists(DataFile(file)) ? File.ReadAllBytes(DataFile(file)) : []);
 
-    if (type == "AGENT_DEPLOY_IISBINDING_AUDIT")
+    // JOBID.binding: bindId, username, site name, certId, host name, binding information, restart flag,
+    // SNI flag and the password of CERTID.pfx, tab-separated; a job without one is only audited
+    string binding = DataFile(Field("jobId") + ".binding");
+    if (type == "AGENT_DEPLOY_IISBINDING_AUDIT" && File.Exists(binding))
     {
-        // JOBID.binding: bindId, username, site name, certId, host name, binding information, restart flag,
-        // SNI flag and the password of CERTID.pfx, tab-separated
-        string[] b = File.ReadAllText(DataFile(Field("jobId") + ".binding")).Trim().Split('\t');
+        string[] b = File.ReadAllText(binding).Trim().Split('\t');
         string thumbprint = X509CertificateLoader.LoadPkcs12FromFile(DataFile(b[3] + ".pfx"), b[8]).Thumbprint;
         return Results.Text("OK\n" + b[0] + "\n" + string.Join("\t", Field("jobId"), b[1], b[2], b[3], b[4], thumbprint, b[5], b[6], b[7]) + "\n");
     }
