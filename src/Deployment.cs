@@ -309,7 +309,7 @@ namespace KMPJobsLibrary
             catch(Exception e)
             {
                 errorCode = errorCode + certId + ":-6,";
-                updateDeployStatus(jobsData.jobId, errorCode, jobName, username, orgkey, servername, serverport, authToken);
+                updateDeployStatus(Convert.ToString(jobsData.jobId), errorCode, jobName, username, orgkey, servername, serverport, authToken);
                 Log.InfoLogMessage("4:Exception in adding Certificate to Store for certId:" + certId + "," + e.Message);
             }
             return "";
