@@ -1,14 +1,15 @@
 // Stand-in for the key-management server, which commands agents and can't be had here. It answers the agent
 // servlet from the files in a data folder, appends every request to requests.log there, and checks no user,
-// org key or token. Arguments: the port on localhost, and the data folder, which holds localhost.crt and .key.
+// org key or token. Arguments: the port on localhost, and the data folder. Its certificate, localhost.crt and
+// .key, lies beside it.
 using System.Security.Cryptography.X509Certificates;
 
-string data = args[1];
-string DataFile(string name) => Path.Combine(data, name);
+string DataFile(string name) => Path.Combine(args[1], name);
+string Beside(string name) => Path.Combine(AppContext.BaseDirectory, name);
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenLocalhost(int.Parse(args[0]), listen =>
-    listen.UseHttps(X509Certificate2.CreateFromPemFile(DataFile("localhost.crt"), DataFile("localhost.key")))));
+    listen.UseHttps(X509Certificate2.CreateFromPemFile(Beside("localhost.crt"), Beside("localhost.key")))));
 var app = builder.Build();
 
 app.MapPost("/servlet/AgentServlet", async (HttpRequest request) =>
