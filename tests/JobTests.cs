@@ -26,6 +26,13 @@ namespace KMPJobsLibrary.Tests
             return jobId + "-" + Path.GetFileName(folder);
         }
 
+        private void DeploytoMSStore(string jobId, string deployments)
+        {
+            JObject job = JObject.Parse(deployments);
+            job["jobId"] = jobId;
+            deployment.deploytoMSStore(job, "localhost", TestData.Port, "admin", "org", "AGENT_DEPLOY_MSSTORE", "token");
+        }
+
         [Fact]
         public void FetchAndDeployWritesTheKeystoreAndRunsTheCommand()
         {
@@ -52,10 +59,8 @@ namespace KMPJobsLibrary.Tests
         public void DeploytoMSStorePutsEachDeploymentInItsStoreAndReportsTheStatus()
         {
             string jobId = Job("msstore");
-            JObject job = JObject.Parse("{deployment1: {certid: 'c1', isKeyStore: 'true', keyPass: 'secret', ComputerAcc: '1', enableExportPrivKey: 'false', StoreName: 'My'},"
+            DeploytoMSStore(jobId, "{deployment1: {certid: 'c1', isKeyStore: 'true', keyPass: 'secret', ComputerAcc: '1', enableExportPrivKey: 'false', StoreName: 'My'},"
                 + " deployment2: {certid: 'c2', isKeyStore: 'false', keyPass: '', ComputerAcc: '2', enableExportPrivKey: 'false', StoreName: 'CA'}}");
-            job["jobId"] = jobId;
-            deployment.deploytoMSStore(job, "localhost", TestData.Port, "admin", "org", "AGENT_DEPLOY_MSSTORE", "token");
 
             TestData.AssertInStore(StoreLocation.CurrentUser, "My", TestData.Thumbprint("c1.cer"));
             TestData.AssertInStore(StoreLocation.CurrentUser, "CA", TestData.Thumbprint("c2.cer"));
@@ -108,10 +113,8 @@ namespace KMPJobsLibrary.Tests
         public void DeploytoMSStoreReportsCertificatesTheServerHasNoFileForAndABrokenDeployment()
         {
             string jobId = Job("missing");
-            JObject job = JObject.Parse("{deployment1: {certid: 'none', isKeyStore: 'true', keyPass: 'secret', ComputerAcc: '1', enableExportPrivKey: 'false', StoreName: 'My'},"
+            DeploytoMSStore(jobId, "{deployment1: {certid: 'none', isKeyStore: 'true', keyPass: 'secret', ComputerAcc: '1', enableExportPrivKey: 'false', StoreName: 'My'},"
                 + " deployment2: {certid: 'none', isKeyStore: 'false', keyPass: '', ComputerAcc: '2', enableExportPrivKey: 'false', StoreName: 'CA'}, deployment3: 'broken'}");
-            job["jobId"] = jobId;
-            deployment.deploytoMSStore(job, "localhost", TestData.Port, "admin", "org", "AGENT_DEPLOY_MSSTORE", "token");
 
             Assert.Contains("deployStatus=none:Error: File not found - " + AppDomain.CurrentDomain.BaseDirectory + jobId + ".pfx,none:-24,none:-6,", Told(jobId));
         }
