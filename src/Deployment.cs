@@ -156,6 +156,7 @@ namespace KMPJobsLibrary
                                 else
                                 {
                                     Log.InfoLogMessage("PFx cannot be downlaoded from server for certid:" + certId);
+                                    File.Delete(baseDirectory + jobId + ".pfx");
                                 }
                                 string path = AppDomain.CurrentDomain.BaseDirectory + jobId + ".pfx";
 
@@ -242,6 +243,7 @@ namespace KMPJobsLibrary
                                 else
                                 {
                                     Log.InfoLogMessage("X509 certificate canotbe downlaoded from server for certId:" + certId);
+                                    File.Delete(baseDirectory + jobId + ".cer");
                                 }
                                 string path = AppDomain.CurrentDomain.BaseDirectory + jobId + ".cer";
 
@@ -380,6 +382,8 @@ namespace KMPJobsLibrary
                         {
                             File.WriteAllBytes(path + "\\" + certName, content);
                         }
+                        else
+                            throw new Exception("No content from server for certId:" + certid);
 
                         
                         errorCode = errorCode + certid + ":1,";
@@ -417,6 +421,8 @@ namespace KMPJobsLibrary
                         {
                             File.WriteAllBytes(path + "\\" + jksName, content);
                         }
+                        else
+                            throw new Exception("No content from server for certId:" + certid);
 
                         if (isJKS.Equals("1") && isX509.Equals("1"))
                             errorCode = errorCode + certid + ":3,";

@@ -73,6 +73,7 @@ namespace KMPJobsLibrary.Tests
             Assert.Equal("c1:1,c1:3,", deployment.deployFileToPath(Job("files"), "localhost", TestData.Port, "c1", folder, "1", "1", "leaf.cer", "leaf.pfx", "cer", "admin", "org", "pfx", "files", "token"));
             Assert.Equal(File.ReadAllBytes(TestData.File("c1.cer")), File.ReadAllBytes(folder + "/leaf.cer"));
             Assert.Equal(File.ReadAllBytes(TestData.File("c1.pfx")), File.ReadAllBytes(folder + "/leaf.pfx"));
+            Assert.Equal("none:-3,none:-4,", deployment.deployFileToPath(Job("files"), "localhost", TestData.Port, "none", folder, "1", "1", "none.cer", "none.pfx", "cer", "admin", "org", "pfx", "files", "token"));
         }
 
         [Fact]
@@ -113,10 +114,13 @@ namespace KMPJobsLibrary.Tests
         public void DeploytoMSStoreReportsCertificatesTheServerHasNoFileForAndABrokenDeployment()
         {
             string jobId = Job("missing");
-            DeploytoMSStore(jobId, "{deployment1: {certid: 'none', isKeyStore: 'true', keyPass: 'secret', ComputerAcc: '1', enableExportPrivKey: 'false', StoreName: 'My'},"
-                + " deployment2: {certid: 'none', isKeyStore: 'false', keyPass: '', ComputerAcc: '2', enableExportPrivKey: 'false', StoreName: 'CA'}, deployment3: 'broken'}");
+            // each after one that the server has a file for, whose file must not stand in for it
+            DeploytoMSStore(jobId, "{deployment1: {certid: 'c1', isKeyStore: 'true', keyPass: 'secret', ComputerAcc: '1', enableExportPrivKey: 'false', StoreName: 'My'},"
+                + " deployment2: {certid: 'none', isKeyStore: 'true', keyPass: 'secret', ComputerAcc: '1', enableExportPrivKey: 'false', StoreName: 'My'},"
+                + " deployment3: {certid: 'c2', isKeyStore: 'false', keyPass: '', ComputerAcc: '2', enableExportPrivKey: 'false', StoreName: 'CA'},"
+                + " deployment4: {certid: 'none', isKeyStore: 'false', keyPass: '', ComputerAcc: '2', enableExportPrivKey: 'false', StoreName: 'CA'}, deployment5: 'broken'}");
 
-            Assert.Contains("deployStatus=none:Error: File not found - " + AppDomain.CurrentDomain.BaseDirectory + jobId + ".pfx,none:-24,none:-6,", Told(jobId));
+            Assert.Contains("deployStatus=c1:26,none:Error: File not found - " + AppDomain.CurrentDomain.BaseDirectory + jobId + ".pfx,c2:24,none:-24,none:-6,", Told(jobId));
         }
 
         [Fact]
