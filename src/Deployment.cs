@@ -72,8 +72,8 @@ namespace KMPJobsLibrary
             try
             {
                 RegistryHandler registryHandler = new RegistryHandler();
-                String output1 = registryHandler.executeCommand(task1);
-                String output2 = registryHandler.executeCommand(task2);
+                registryHandler.executeCommand(task1);
+                registryHandler.executeCommand(task2);
 
 
                 String agentName = Dns.GetHostName();
