@@ -486,7 +486,7 @@ namespace KMPJobsLibrary
                 String status = AddPfxToMSStore(path, keypass, "false", "My", "LocalMachine");
                 Log.DebugLogMessage("IISBinding store deployment status for certId:"+certid+" => "+status);
                 RequestType = "AGENT_DEPLOY_IISBINDING_AUDIT";
-                errorCode = certid + ":" + (16).ToString();
+                errorCode = certid + ":16";
                 Dictionary<String, String> reqDataMap = new Dictionary<String, String>
                 {
                     {$"RequestType",RequestType},
@@ -505,7 +505,6 @@ namespace KMPJobsLibrary
                 bindId = allData[1].Trim();
                 string separator2 = @"\t(?<!\u00A0)";
                 string[] data = Regex.Split(allData[2], separator2);
-                string jobIdRes = data[0];
                 string username1 = data.Length > 1 ? data[1].Trim(' ', '"', '\u00A0') : "";
                 string sitename = data.Length > 2 ? data[2].Trim('"') : "";
                 string hostname = data.Length > 4 ? data[4].Trim('"') : "";
